@@ -24,7 +24,7 @@ public class WidgetTests : IDisposable {
         origin = new Uri(new Uri(link), "/");
     }
 
-    public void Dispose() { Stop(); }
+    public void Dispose() => Stop();
     void Stop() { if (!server.HasExited) server.Kill(); server.WaitForExit(); }
 
     string Serve(int port) {
@@ -32,13 +32,11 @@ public class WidgetTests : IDisposable {
         return server.StandardOutput.ReadLine();
     }
 
-    static object Get(object o, string field) {
-        return o.GetType().GetField(field, Private).GetValue(o);
-    }
-    static WebView2 View(Form w) { return (WebView2)Get(w, "view"); }
-    static Label Status(Form w) { return (Label)Get(w, "status"); }
-    static string Page(Form w) { var s = View(w).Source; return s == null ? null : s.AbsolutePath; }
-    static void Click(Form w, string item) { w.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick(); }
+    static object Get(object o, string field) => o.GetType().GetField(field, Private).GetValue(o);
+    static WebView2 View(Form w) => (WebView2)Get(w, "view");
+    static Label Status(Form w) => (Label)Get(w, "status");
+    static string Page(Form w) => View(w).Source?.AbsolutePath;
+    static void Click(Form w, string item) => w.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick();
 
     static bool Pump(Func<bool> until) {
         for (var end = DateTime.Now.AddSeconds(10); !until() && DateTime.Now < end; Thread.Sleep(10)) Application.DoEvents();
@@ -53,14 +51,14 @@ public class WidgetTests : IDisposable {
     }
 
     // Runs act while a timer closes every message box, and each widget once done says so; returns the last message.
-    static string Run(Action act, Func<Form, bool> done = null) {
+    static string Run(Action act, Func<Form, bool> done) {
         string text = null;
         var end = DateTime.Now.AddSeconds(10);
         using (var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true }) {
             timer.Tick += delegate {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) {
                     if (!(f is Widget)) text = (string)Get(f, "msgbox_text");
-                    if (!(f is Widget) || done != null && (done(f) || DateTime.Now > end)) f.Close();
+                    if (!(f is Widget) || done(f) || DateTime.Now > end) f.Close();
                 }
             };
             act();
@@ -116,9 +114,9 @@ public class WidgetTests : IDisposable {
     public void UsesTheEmailLinkOnTheClipboard() {
         using (var w = Open()) {
             Clipboard.SetText("not a link");
-            Assert.StartsWith("Copy the full EOS sign-in link", Run(() => Click(w, "Use email link")));
+            Assert.StartsWith("Copy the full EOS sign-in link", Run(() => Click(w, "Use email link"), f => false));
             Clipboard.SetText(link);
-            Run(() => Click(w, "Use email link"));
+            Run(() => Click(w, "Use email link"), f => false);
             Assert.True(Pump(() => Page(w) == "/desktop/window"));
         }
     }

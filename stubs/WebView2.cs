@@ -14,16 +14,17 @@ using System.Windows.Forms;
 namespace Microsoft.Web.WebView2.Core {
     public class WebView2RuntimeNotFoundException : Exception { }
 
+    // One environment, and so one cookie jar, serves every start while the process runs.
     public class CoreWebView2Environment {
+        static readonly CoreWebView2Environment Shared = new CoreWebView2Environment();
         internal readonly CookieContainer Cookies = new CookieContainer();
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder) {
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment());
+            return Task.FromResult(Shared);
         }
     }
 
-    // The stand-in has no developer tools, web messages or host objects to turn off.
     public class CoreWebView2Settings {
         public bool AreDevToolsEnabled, IsWebMessageEnabled, AreHostObjectsAllowed;
     }
@@ -33,8 +34,11 @@ namespace Microsoft.Web.WebView2.Core {
         public bool Cancel;
     }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs {
         public bool IsSuccess;
+        public CoreWebView2WebErrorStatus WebErrorStatus;
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs {
@@ -68,7 +72,10 @@ namespace Microsoft.Web.WebView2.Core {
             while (true) {
                 var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
                 if (NavigationStarting != null) NavigationStarting(this, starting);
-                if (starting.Cancel) return;
+                if (starting.Cancel) {
+                    if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+                    return;
+                }
                 var request = (HttpWebRequest)WebRequest.Create(uri);
                 request.AllowAutoRedirect = false;
                 request.CookieContainer = cookies;

@@ -132,6 +132,8 @@ internal sealed class Widget : Form {
                 }
             };
             web.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
+                // A navigation the guard cancels changes nothing.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 status.Visible = !e.IsSuccess;
                 status.Text = e.IsSuccess ? "" : "EOS is offline or unreachable. Choose Refresh to reconnect.";
                 if (!e.IsSuccess) {
@@ -140,9 +142,9 @@ internal sealed class Widget : Form {
                     return;
                 }
                 Uri link = pendingLink;
-                // The link is followed once, and only after a successful load lands on "/login" or
-                // "/desktop".
-                if (link != null && (view.Source.AbsolutePath == "/login" || view.Source.AbsolutePath == "/desktop")) {
+                // The link is followed once, and only after a successful load lands on "/login",
+                // "/desktop" or "/desktop/window".
+                if (link != null && (view.Source.AbsolutePath == "/login" || view.Source.AbsolutePath == "/desktop" || view.Source.AbsolutePath == "/desktop/window")) {
                     pendingLink = null;
                     web.Navigate(link.AbsoluteUri);
                 }

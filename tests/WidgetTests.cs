@@ -108,6 +108,9 @@ public class WidgetTests : IDisposable {
         string path = null;
         Start(origin.AbsoluteUri, link + "\n", f => (path = Page(f)) == "/desktop/window");
         Assert.Equal("/desktop/window", path);
+        // Signed in, it still opens the link; the used token lands on /login.
+        Start(origin.AbsoluteUri, link + "\n", f => (path = Page(f)) == "/login");
+        Assert.Equal("/login", path);
     }
 
     [Fact]
@@ -174,6 +177,7 @@ public class WidgetTests : IDisposable {
             int p = origin.Port;
             foreach (var a in new[] { "https://127.0.0.1:" + p, "http://localhost:" + p, "http://127.0.0.1:" + (p + 1), "http://u@127.0.0.1:" + p, "mailto:eos", "no address", origin + "any/path?q" }) web.Navigate(a);
             Assert.Equal("1111110", cancelled.ToString());
+            Assert.False(Status(w).Visible);
         }
     }
 
